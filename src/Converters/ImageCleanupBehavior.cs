@@ -1,0 +1,68 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace NetExamClient.Converters
+{
+    /// <summary>
+    /// Attached behavior for Image controls: when EnableCleanup is true, the image drops its Source
+    /// on unload or on any DataContext change.
+    /// </summary>
+    public static class ImageCleanupBehavior
+    {
+        public static readonly DependencyProperty EnableCleanupProperty = DependencyProperty.RegisterAttached("EnableCleanup",
+            typeof(bool),
+            typeof(ImageCleanupBehavior),
+            new PropertyMetadata(false, OnEnableCleanupChanged));
+
+        public static void SetEnableCleanup(DependencyObject element, bool value)
+        {
+            element.SetValue(EnableCleanupProperty, value);
+        }
+
+        public static bool GetEnableCleanup(DependencyObject element)
+        {
+            return (bool)element.GetValue(EnableCleanupProperty);
+        }
+
+        /// <summary>
+        /// Only Image targets are wired; setting the property on other elements has no effect.
+        /// </summary>
+        private static void OnEnableCleanupChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (d is Image img)
+            {
+                if ((bool)e.NewValue)
+                {
+                    // Handlers are static, so no instance reference is held by the behavior
+                    // itself.
+                    img.Unloaded += OnImageUnloaded;
+                    img.DataContextChanged += OnDataContextChanged;
+                }
+                else
+                {
+                    img.Unloaded -= OnImageUnloaded;
+                    img.DataContextChanged -= OnDataContextChanged;
+                }
+            }
+        }
+
+        private static void OnImageUnloaded(object sender, RoutedEventArgs e)
+        {
+            Clear((Image)sender);
+        }
+
+        /// <summary>
+        /// Clearing here means a rebinding Source must be set again after the new DataContext
+        /// arrives.
+        /// </summary>
+        private static void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            Clear((Image)sender);
+        }
+
+        private static void Clear(Image img)
+        {
+            img.Source = null; // detach bitmap
+        }
+    }
+}

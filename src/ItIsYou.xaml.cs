@@ -1,0 +1,77 @@
+using System.Windows;
+using System.Windows.Input;
+using Forward.NetExam.Common;
+using NetExamClient.Service;
+
+namespace NetExamClient;
+
+public partial class ItIsYou
+{
+    public ItIsYou()
+    {
+        InitializeComponent();
+        txCategoryTS.Text = Language.Instance.Get("ItIsYou.CategoryOrSubcategory", "Категория: ");
+        BtnOk.Content = Language.Instance.Get("ItIsYou.Ok", "Подтвердить данные");
+        BtnCancel.Content = Language.Instance.Get("ItIsYou.Cancel", "Отмена");
+        // Without client info the inspector name is left unchanged.
+        if (SrvClient.ClientInfo == null) return;
+        MainWindow.Current.tbInsperctorName.Text = SrvClient.ClientInfo.InspectorName;
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        if ((e.Key == Key.Return) ||
+            (e.Key == Key.Enter) ||
+            (e.Key == Key.Space))
+        {
+            // Enter and Space confirm the identity; Escape below rejects it.
+            ExecuteSendData(true);
+        }
+        else
+        if (e.Key == Key.Escape)
+        {
+            ExecuteSendData(false);
+        }
+
+        base.OnKeyDown(e);
+    }
+
+    private void BtnOk_Click(object sender, RoutedEventArgs e)
+    {
+        ExecuteSendData(true);
+    }
+
+    private void BtnCancel_Click(object sender, RoutedEventArgs e)
+    {
+        ExecuteSendData(false);
+    }
+
+    void ExecuteSendData(bool IsOk)
+    {
+        // IsOk must be set before ItIsMe, which sends the client info.
+        SrvClient.ClientInfo.IsOk = IsOk;
+        SrvClient.ItIsMe();
+        if (IsOk)
+            MainWindow.Current.ExecuteInfo();
+        else
+            MainWindow.Current.ExecuteDefault("", true, true);
+    }
+
+    /// <summary>
+    /// Preview handler: Right moves focus Left and Left moves it Right; Multiply moves focus to the
+    /// previous element.
+    /// </summary>
+    private void ItIsYou_OnKeyDown(object sender, KeyEventArgs e)
+    {
+        //changeFocus
+        if (e.Key == Key.Right) this.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Left));
+        if (e.Key == Key.Left) this.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Right));
+        if (e.Key == Key.Multiply) this.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Previous));
+    }
+
+    void InfoPage_OnLoaded(object sender, RoutedEventArgs e)
+    {
+        BtnOk.Focus();
+        System.Windows.Input.Keyboard.Focus(BtnOk);
+    }
+}

@@ -1,0 +1,12 @@
+namespace NetExamClient.ViewModels
+{
+    /// <summary>
+    /// None means no answer has been judged yet.
+    /// </summary>
+    enum UserAnswerState
+    {
+        None,
+        Valid,
+        Invalid
+    }
+}
