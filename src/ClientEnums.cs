@@ -1,4 +1,3 @@
-using Catel.MVVM;
 using System;
 
 namespace NetExamClient

@@ -16,7 +16,7 @@ public partial class DefaultPage
     public DefaultPage()
     {
         InitializeComponent();
-        BtnQuit.Content = Language.Instance.Get("DefaultPage.Quit", "Выход из программы");
+        BtnQuit.Content = Forward.NetExam.Common.Language.Instance.Get("DefaultPage.Quit", "Выход из программы");
     }
 
     public string MessageText { get => tbMessage.Text; set => tbMessage.Text = value; }

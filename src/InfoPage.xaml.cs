@@ -14,8 +14,8 @@ public partial class InfoPage
     public InfoPage()
     {
         InitializeComponent();
-        txPicture.Text = Language.Instance.Get("InfoPage.Picture", "Обучающая картинка");
-        BtnStart.Content = Language.Instance.Get("InfoPage.Loading", "Загрузка данных...");
+        txPicture.Text = Forward.NetExam.Common.Language.Instance.Get("InfoPage.Picture", "Обучающая картинка");
+        BtnStart.Content = Forward.NetExam.Common.Language.Instance.Get("InfoPage.Loading", "Загрузка данных...");
         BtnStart.IsEnabled = false;
 
         BeginDownloadTickets();
@@ -54,7 +54,7 @@ public partial class InfoPage
         {
             this.BeginInvokeInUIThread(() =>
             {
-                BtnStart.Content = Language.Instance.Get("InfoPage.Start", "Начать тестирование");
+                BtnStart.Content = Forward.NetExam.Common.Language.Instance.Get("InfoPage.Start", "Начать тестирование");
                 BtnStart.IsEnabled = true;
             });
         };
@@ -82,7 +82,7 @@ public partial class InfoPage
             }
 
             ServiceSettings.LoggerWrite("GetTicketException: " + x.Exception.ToString());
-            MainWindow.Current.ExecuteDefault(Language.Instance.Get("InfoPage.TicketLoadError", "Ошибка при загрузке билета"), true, true);
+            MainWindow.Current.ExecuteDefault(Forward.NetExam.Common.Language.Instance.Get("InfoPage.TicketLoadError", "Ошибка при загрузке билета"), true, true);
         });
     }
 

@@ -10,9 +10,9 @@ public partial class ItIsYou
     public ItIsYou()
     {
         InitializeComponent();
-        txCategoryTS.Text = Language.Instance.Get("ItIsYou.CategoryOrSubcategory", "Категория: ");
-        BtnOk.Content = Language.Instance.Get("ItIsYou.Ok", "Подтвердить данные");
-        BtnCancel.Content = Language.Instance.Get("ItIsYou.Cancel", "Отмена");
+        txCategoryTS.Text = Forward.NetExam.Common.Language.Instance.Get("ItIsYou.CategoryOrSubcategory", "Категория: ");
+        BtnOk.Content = Forward.NetExam.Common.Language.Instance.Get("ItIsYou.Ok", "Подтвердить данные");
+        BtnCancel.Content = Forward.NetExam.Common.Language.Instance.Get("ItIsYou.Cancel", "Отмена");
         // Without client info the inspector name is left unchanged.
         if (SrvClient.ClientInfo == null) return;
         MainWindow.Current.tbInsperctorName.Text = SrvClient.ClientInfo.InspectorName;

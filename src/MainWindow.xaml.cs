@@ -25,7 +25,7 @@ namespace NetExamClient
         #region Свойства
         public static string MainWindowTitle
         {
-            get { return Language.Instance.Get("MainWindow.MainWindowTitle", "Экзамен. Трактор и спец. техника. «B», «C», «D», «E», «F»"); }
+            get { return Forward.NetExam.Common.Language.Instance.Get("MainWindow.MainWindowTitle", "Экзамен. Трактор и спец. техника. «B», «C», «D», «E», «F»"); }
         }
 
         public static bool IsClosing { get; set; }
@@ -64,11 +64,11 @@ namespace NetExamClient
         {
             InitializeComponent();
 
-            txTeacherInspector.Text = Language.Instance.Get("MainWindow.TeacherInspector", "Преподаватель / Экзаменатор: ");
-            txStudent.Text = Language.Instance.Get("MainWindow.Student", "Курсант: ");
-            txCategoryTS.Text = Language.Instance.Get("MainWindow.CategoryOrSubcategory", "Категория: ");
-            txLeftQuestion.Text = Language.Instance.Get("MainWindow.LeftQuestion", "Осталось вопросов: ");
-            Btn_GetNewQuestion.Content = Language.Instance.Get("MainWindow.GetNewQuestion", "Новый билет");
+            txTeacherInspector.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.TeacherInspector", "Преподаватель / Экзаменатор: ");
+            txStudent.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.Student", "Курсант: ");
+            txCategoryTS.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.CategoryOrSubcategory", "Категория: ");
+            txLeftQuestion.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.LeftQuestion", "Осталось вопросов: ");
+            Btn_GetNewQuestion.Content = Forward.NetExam.Common.Language.Instance.Get("MainWindow.GetNewQuestion", "Новый билет");
 
             Title = MainWindowTitle;
             _current = this;
@@ -79,8 +79,8 @@ namespace NetExamClient
                 // shown.
                 if (ServiceSettings.Current.WorkPlaceNum < 1)
                 {
-                    MsgWindow.Show(string.Format(Language.Instance.Get("MainWindow.NumberWorkPlace", "Номер рабочего места введен неверно. Введите значение от 1 до максимально допустимого для вашей лицензии.")), "", MsgWindowType.Ok);
-                    Application.Current.Shutdown();
+                    MsgWindow.Show(string.Format(Forward.NetExam.Common.Language.Instance.Get("MainWindow.NumberWorkPlace", "Номер рабочего места введен неверно. Введите значение от 1 до максимально допустимого для вашей лицензии.")), "", MsgWindowType.Ok);
+                    System.Windows.Application.Current.Shutdown();
                     return;
                 }
 
@@ -90,7 +90,7 @@ namespace NetExamClient
             }
             catch
             {
-                MsgWindow.Show(Language.Instance.Get("MainWindow.WrongConnectSettings", "Параметры подключения введены неверно."), "", MsgWindowType.Ok);
+                MsgWindow.Show(Forward.NetExam.Common.Language.Instance.Get("MainWindow.WrongConnectSettings", "Параметры подключения введены неверно."), "", MsgWindowType.Ok);
                 System.Windows.Application.Current.Shutdown();
                 return;
             }
@@ -141,7 +141,7 @@ namespace NetExamClient
             {
                 if (string.IsNullOrEmpty(msg))
                 {
-                    msg = Language.Instance.Get("MainWindow.WaitLoadPersonalInfo", "Дождитесь появления на экране Ваших персональных данных.");
+                    msg = Forward.NetExam.Common.Language.Instance.Get("MainWindow.WaitLoadPersonalInfo", "Дождитесь появления на экране Ваших персональных данных.");
                 }
 
                 tbInfo.Text = msg;
@@ -187,7 +187,7 @@ namespace NetExamClient
 
             ServiceSettings.LoggerWrite("Окно - запрос на подтверждение (ExecuteItIsYou)");
 
-            tbInfo.Text = Language.Instance.Get("MainWindow.AcceptPersonalInfo", "Подтвердите правильность Ваших персональных данных, нажав кнопку «Подтвердить данные». Если данные не верны, нажмите кнопку «Отмена».");
+            tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.AcceptPersonalInfo", "Подтвердите правильность Ваших персональных данных, нажав кнопку «Подтвердить данные». Если данные не верны, нажмите кнопку «Отмена».");
 
             Btn_GetNewQuestion.Visibility = Visibility.Collapsed;
 
@@ -206,7 +206,7 @@ namespace NetExamClient
 
             this.InvokeInUIThread(() =>
             {
-                tbInfo.Text = Language.Instance.Get("MainWindow.ReadHelp", "Прочитайте инструкцию. Когда будете готовы, нажмите кнопку «Начать тестирование».");
+                tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.ReadHelp", "Прочитайте инструкцию. Когда будете готовы, нажмите кнопку «Начать тестирование».");
 
                 Btn_GetNewQuestion.Visibility = Visibility.Collapsed;
 
@@ -229,7 +229,7 @@ namespace NetExamClient
             {
                 Btn_GetNewQuestion.Visibility = Visibility.Collapsed;
 
-                tbInfo.Text = Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
+                tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
 
                 ServiceSettings.LoggerWrite("Окно - основные вопросы (ExecuteStartLesson)");
 
@@ -265,7 +265,7 @@ namespace NetExamClient
         public void ExecureStartBonusLesson()
         {
             Btn_GetNewQuestion.Visibility = Visibility.Collapsed;
-            tbInfo.Text = Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
+            tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
             ServiceSettings.LoggerWrite("Окно - дополнительные вопросы (ExecureStartBonusLesson)");
 
             var lesson = new LessonPage();
@@ -292,15 +292,15 @@ namespace NetExamClient
                 // the key hints.
                 if (waitingForNewTicket)
                 {
-                    tbInfo.Text = Language.Instance.Get("ResultPage.WaitNewBilet", "Ожидание нового билета");
+                    tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("ResultPage.WaitNewBilet", "Ожидание нового билета");
                 }
                 else if(Btn_GetNewQuestion.Visibility == Visibility.Visible)
                 {
-                    tbInfo.Text = Language.Instance.Get("MainWindow.SelectQuestionByPictureErrorView", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.\nДля запроса нового билета/теста нажмите клавишу <*>. Для подтверждения запроса нажмите клавишу <Enter>.");
+                    tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.SelectQuestionByPictureErrorView", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.\nДля запроса нового билета/теста нажмите клавишу <*>. Для подтверждения запроса нажмите клавишу <Enter>.");
                 }
                 else
                 {
-                    tbInfo.Text = Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
+                    tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
                 }
 
                 ServiceSettings.LoggerWrite("Окно - просморт ошибок (ExecureViewErrors)");
@@ -328,7 +328,7 @@ namespace NetExamClient
             // the result page is shown.
             if (LessonUtility.TryAgain)
             {
-                tbInfo.Text = Language.Instance.Get("MainWindow.AdvancedQuestion", "В процессе тестирования Вами были допущены ошибки. В соответствии с методикой тестирования Вам предложено ответить на дополнительные вопросы за дополнительное время. Нажмите кнопку «Ответить на дополнительные вопросы».");
+                tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.AdvancedQuestion", "В процессе тестирования Вами были допущены ошибки. В соответствии с методикой тестирования Вам предложено ответить на дополнительные вопросы за дополнительное время. Нажмите кнопку «Ответить на дополнительные вопросы».");
 
                 mainFrame.Content = new TicketBonusInfo();
             }
@@ -341,7 +341,7 @@ namespace NetExamClient
                     };
 
                 string messageIdent = statusDone ? "MainWindow.ExamCompleteCorrect" : "MainWindow.ExamCompleteUnCorrect";
-                tbInfo.Text = Language.Instance.Get(messageIdent, "Экзамен завершен. Чтобы прочесть комментарии к вопросам и проверить правильность Ваших ответов, нажмите кнопку «Посмотреть ошибки».");
+                tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get(messageIdent, "Экзамен завершен. Чтобы прочесть комментарии к вопросам и проверить правильность Ваших ответов, нажмите кнопку «Посмотреть ошибки».");
 
                 SetStatus(statusDone ? ClientTestingStatus.Done : ClientTestingStatus.Fail);
 
@@ -364,7 +364,7 @@ namespace NetExamClient
 
                 tbMetodik.Text = SrvClient.ClientInfo.TestTypeName;
 
-                Btn_GetNewQuestion.Content = Language.Instance.Get("SrvClient.NewTicket", "Новый билет"); //КНОПКА В ОКНЕ ТЕСТИРОВАНИЯ - НОВЫЙ БИЛЕТ
+                Btn_GetNewQuestion.Content = Forward.NetExam.Common.Language.Instance.Get("SrvClient.NewTicket", "Новый билет"); //КНОПКА В ОКНЕ ТЕСТИРОВАНИЯ - НОВЫЙ БИЛЕТ
 
             tbStudentName.Text = SrvClient.ClientInfo.Name;
             tbCategoryName.Text = SrvClient.ClientInfo.CategoryName;
@@ -429,7 +429,7 @@ namespace NetExamClient
             else
             {
 
-                var tmContinueExamMsg = Language.Instance.Get("ResultPage.WaitNewBilet", "Ожидание нового билета");
+                var tmContinueExamMsg = Forward.NetExam.Common.Language.Instance.Get("ResultPage.WaitNewBilet", "Ожидание нового билета");
                 SrvClient.Reregister();
                 MainWindow.Current.ExecuteDefault(tmContinueExamMsg, false, false);
             }
@@ -493,7 +493,7 @@ namespace NetExamClient
         public void ExecuteDebug()
         {
             Btn_GetNewQuestion.Visibility = Visibility.Collapsed;
-            tbInfo.Text = Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
+            tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
 
             ServiceSettings.LoggerWrite("Окно - основные вопросы (ExecuteStartLesson)");
 

@@ -179,9 +179,9 @@ namespace NetExamClient
         /// </summary>
         private void ReturnToQuestionList_OnExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            // Leaving without confirming clears the choice only in selection mode. In other modes
+            // Leaving without confirming clears the choice only in answering mode. In other modes
             // the answers are left as they are.
-            if (TestQuestionPreviewMode == TestQuestionPreviewMode.SelectAnswer)
+            if (TestQuestionPreviewMode == TestQuestionPreviewMode.Testing)
             {
                 Answers.ForEach(x => x.IsUserSelected = false);
             }

@@ -31,16 +31,16 @@ namespace NetExamClient {
 
         public TicketBonusInfo()
         {
-            Resources.Add("TicketBonusInfo.Answer10Questions", Language.Instance.Get("TicketBonusInfo.Answer10Questions", "Вы допустили 2 ошибки в разных блоках. Ответьте на 10 дополнительных вопросов."));
-            Resources.Add("TicketBonusInfo.Answer5Questions", Language.Instance.Get("TicketBonusInfo.Answer5Questions", "Вы допустили 1 ошибку. Ответьте на 5 дополнительных вопросов"));
+            Resources.Add("TicketBonusInfo.Answer10Questions", Forward.NetExam.Common.Language.Instance.Get("TicketBonusInfo.Answer10Questions", "Вы допустили 2 ошибки в разных блоках. Ответьте на 10 дополнительных вопросов."));
+            Resources.Add("TicketBonusInfo.Answer5Questions", Forward.NetExam.Common.Language.Instance.Get("TicketBonusInfo.Answer5Questions", "Вы допустили 1 ошибку. Ответьте на 5 дополнительных вопросов"));
             InitializeComponent();
-            txStart.Text = Language.Instance.Get("TicketBonusInfo.Start", "Тестирование начнется через ");
-            txSecond.Text = Language.Instance.Get("TicketBonusInfo.Second", " секунд");
+            txStart.Text = Forward.NetExam.Common.Language.Instance.Get("TicketBonusInfo.Start", "Тестирование начнется через ");
+            txSecond.Text = Forward.NetExam.Common.Language.Instance.Get("TicketBonusInfo.Second", " секунд");
             // Until the bonus ticket arrives, the button stays disabled and the panel dimmed, and
             // the countdown does not start.
             if (SrvClient.TicketBonus == null)
             {
-                BtnOk.Content = Language.Instance.Get("TicketBonusInfo.TicketIsLoading", "Загрузка билета...");
+                BtnOk.Content = Forward.NetExam.Common.Language.Instance.Get("TicketBonusInfo.TicketIsLoading", "Загрузка билета...");
                 BtnOk.IsEnabled = false;
                 spPanel.Opacity = 0.2;
                 SrvClient.TicketBonusAvailable += TicketLoaded;
@@ -52,7 +52,7 @@ namespace NetExamClient {
 
         private void InitializeTimer()
         {
-            BtnOk.Content = Language.Instance.Get("TicketBonusInfo.Ok", "Ответить на дополнительные вопросы");
+            BtnOk.Content = Forward.NetExam.Common.Language.Instance.Get("TicketBonusInfo.Ok", "Ответить на дополнительные вопросы");
             BtnOk.IsEnabled = true;
             spPanel.Opacity = 1;
             tbQuestionCount.Text = SrvClient.TicketBonus.Questions

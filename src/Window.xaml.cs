@@ -58,11 +58,11 @@ namespace NetExamClient
             infoTextBackup = MainWindow.Current.tbInfo.Text;
             if (LoadQuestionType == LoadQuestionType.ViewErrors)
             {
-                MainWindow.Current.tbInfo.Text = Language.Instance.Get("LessonPage.ViewErrors", "Выбранный вами вариант ответа отмечен галочкой. Правильный ответ выделен зеленым цветом, неправильный - красным. В правой части окна находится подробный комментарий к вопросу.");
+                MainWindow.Current.tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("LessonPage.ViewErrors", "Выбранный вами вариант ответа отмечен галочкой. Правильный ответ выделен зеленым цветом, неправильный - красным. В правой части окна находится подробный комментарий к вопросу.");
             }
             else
             {
-                MainWindow.Current.tbInfo.Text = Language.Instance.Get("LessonPage.Ticket", "Выберите ответ, кликнув на нем левой кнопкой мыши, либо нажав соответствующую цифру на клавиатуре. Подтвердите ответ повторным нажатием, либо нажмите на кнопку «Принять ответ».");
+                MainWindow.Current.tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("LessonPage.Ticket", "Выберите ответ, кликнув на нем левой кнопкой мыши, либо нажав соответствующую цифру на клавиатуре. Подтвердите ответ повторным нажатием, либо нажмите на кнопку «Принять ответ».");
             }
             QuestionPreview.Visibility = Visibility.Visible;
             QuestionsView.Visibility = Visibility.Collapsed;
@@ -368,7 +368,7 @@ namespace NetExamClient
             if (LessonUtility.IsEnd())
             {
                 Abort();
-                MainWindow.Current.ExecuteResult(LessonUtility.IsCorrect ? ResultPageType.Success : ResultPageType.Failing);
+                MainWindow.Current.ExecuteResult(LessonUtility.IsCorrect ? ResultPageType.AnswersCorrect : ResultPageType.AnswerErrors);
             }
             // вопросы закончились, разрешается продолжить, по второму кругу
             else if (!LessonUtility.CanNext())
@@ -381,7 +381,7 @@ namespace NetExamClient
                 Abort();
 
                 // АХТУНГ!!! время кончилось, закрыть возможность дальше продолжить  тест.
-                MainWindow.Current.ExecuteResult(LessonUtility.IsCorrect ? ResultPageType.Success : ResultPageType.TimeOut);
+                MainWindow.Current.ExecuteResult(LessonUtility.IsCorrect ? ResultPageType.AnswersCorrect : ResultPageType.TimeOut);
             }
         }
         #region Private Members

@@ -160,4 +160,21 @@ namespace NetExamClient.Annotations
     public sealed class RazorSectionAttribute : Attribute
     {
     }
+
+    /// <summary>
+    /// Marks a string parameter that holds a path; the view attributes above derive from it.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Parameter)]
+    public class PathReferenceAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Marks the method that raises PropertyChanged, so the property name passed to it can be
+    /// checked.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+    }
 }

@@ -3,13 +3,13 @@ using System.ServiceModel;
 using System.Windows;
 using Forward.NetExam.Common;
 using Forward.Toolkit.Localization;
-using Forward.Toolkit.WF;
 using Forward.Toolkit.WMI;
 using Forward.Toolkit.WPF;
 using NetExamCommonUI;
 using NetExamCommonUI.Enums;
 using NetExamCommonUI.Services;
 using SharedNetExam.WCF;
+using Language = Forward.NetExam.Common.Language;
 
 namespace NetExamClient.Service
 {

@@ -8,7 +8,7 @@ namespace NetExamClient.Service
     /// Интерфейс сервиса управления работы клиента.
     /// Позволяет подключаться к серверу, управлять состоянием клиента, загружать и отправлять билет.
     /// </summary>
-    public interface ISrvClient : IServerEventHandlers
+    internal interface ISrvClient : IServerEventHandlers
     {
         /// <summary>
         /// Свойство возвращaет доступность клиента

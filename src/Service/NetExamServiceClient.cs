@@ -34,7 +34,7 @@ namespace NetExamClient.Service
 
         private RegistrationStatus _registrationStatus;
 
-        internal NetExamServiceClient(string addressString, IServerEventHandlers _handlers)
+        internal NetExamServiceClient(string addressString, IServerEventHandlers _handlers = null)
         {
             _eventHandlers = _handlers;
             _id = ServiceSettings.Current.WorkPlaceNum.ToString();

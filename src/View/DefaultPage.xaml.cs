@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using NetExamClient;
-using NetExamClient.Views;
 
 namespace NetExamClient.View {
   /// <summary>

@@ -95,9 +95,9 @@ namespace NetExamClient.ViewModels {
         public bool IsStarted { get { return Status == TestStatus.InProcess; } }
 
         /// <summary>
-        /// Both Failed and Finished count; None, a test never started, does not.
+        /// Both Failed and Finished count; NotStarted, a test never started, does not.
         /// </summary>
-        public bool IsFinished { get { return Status != TestStatus.InProcess && Status != TestStatus.None; } }
+        public bool IsFinished { get { return Status != TestStatus.InProcess && Status != TestStatus.NotStarted; } }
 
         /// <summary>
         /// Interrupted means finished with errors over the limit or with a visible question left
