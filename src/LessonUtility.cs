@@ -100,9 +100,26 @@ namespace NetExamClient
             }
         }
 
+        /// <summary>
+        /// Decides the bonus round once a ticket is over. After the main ticket it is due when the
+        /// ticket has wrong answers but no more than ClientInfo.ErrorCount (as IsCorrect counts
+        /// them), for the blocks that hold the wrong answers; after the bonus round it is over and
+        /// its blocks stay for the error review.
+        /// </summary>
         public static void InvalidateTryAgain()
         {
-            _tryAgain = false;
+            if (_tryAgain)
+            {
+                _tryAgain = false;
+                return;
+            }
+
+            _bonusBlocks.Clear();
+            if (IsCorrect)
+            {
+                _bonusBlocks.AddRange(SrvClient.Ticket.Questions.Where(q => !q.IsAnswerCorrect).Select(q => q.BlockNum).Distinct());
+            }
+            _tryAgain = _bonusBlocks.Any();
         }
 
         /// <summary>
