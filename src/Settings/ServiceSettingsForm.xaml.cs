@@ -95,7 +95,7 @@ namespace NetExamClient.Settings {
             if (!Validate()) return;
             bindGroup.CommitEdit();
             ServiceSettings.Current.SaveSettings();
-            if (RunAutomatically)
+            if (ServiceSettings.Current.RunAutomatically)
                 AutorunManager.Register(typeof(ServiceSettingsForm).Assembly);
             else
                 AutorunManager.UnRegister(typeof(ServiceSettingsForm).Assembly);
