@@ -691,11 +691,14 @@ namespace NetExamClient.Service
                         NLoggerWrapper.Error("CommunicationException", exc);
                         serverIsBusy = false;
 
-                        if ((int)_hresult.GetValue(exc, null) == 0x80131501)
+                        if (exc.HResult == unchecked((int)0x80131501))
                         {
-                            lostConnection = true;
                             timeout = 1000;
-                            ThreadPool.QueueUserWorkItem(o => hndlrs.OnConnectionLost());
+                            if (!lostConnection)
+                            {
+                                lostConnection = true;
+                                ThreadPool.QueueUserWorkItem(o => hndlrs.OnConnectionLost());
+                            }
                         }
                         else
                         {
@@ -728,6 +731,11 @@ namespace NetExamClient.Service
                 _service.InvalidateValue();
                 client = _service.Value.CreateChannel();
             }
+            catch (System.Net.Sockets.SocketException)
+            {
+                // Mono's channel connects here, and a refused connection means no endpoint.
+                throw new EndpointNotFoundException();
+            }
             var channel = (ICommunicationObject)client;
             try
             {
@@ -755,8 +763,6 @@ namespace NetExamClient.Service
                 channel.CloseSafe();
             }
         }
-
-        private readonly PropertyInfo _hresult = typeof(Exception).GetProperty("HResult", BindingFlags.NonPublic | BindingFlags.Instance);
 
         [DebuggerStepThrough]
         private RegistrationStatus TryRegister()
