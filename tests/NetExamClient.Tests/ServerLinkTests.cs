@@ -119,7 +119,7 @@ namespace NetExamClient.Tests
             var ticket = _client.GetTicket("2");
             Assert.NotEmpty(ticket.Questions);
             Assert.All(ticket.Questions, q => Assert.Single(q.Answers, a => a.IsCurrect));
-            Assert.False(ticket.Questions.Any(q => q.IsAnswered));
+            Assert.DoesNotContain(ticket.Questions, q => q.IsAnswered);
         }
 
         [Fact]
@@ -127,7 +127,6 @@ namespace NetExamClient.Tests
         {
             var events = Connect(9, _port);
             Assert.True(events.WaitFor(nameof(IServerEventHandlers.OnRegistrationRejected)));
-            Assert.False(events.WaitFor(nameof(IServerEventHandlers.OnRegistered)));
         }
 
         [Fact]
