@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -76,8 +75,6 @@ namespace NetExamClient.Tests
         {
             _server = new ExamServer(_port, new[] { 1, 2, 3 });
             _server.Start();
-            ServiceSettings.Current.ServerName = "localhost";
-            ServiceSettings.Current.Port = _port;
         }
 
         public void Dispose()
