@@ -1,5 +1,6 @@
 // Stand-in for Forward.NetExam.DB: runs SQL written with {0}, {1}, ... placeholders, each value
 // bound as a parameter.
+using System;
 using System.Data;
 using System.Data.SqlServerCe;
 using System.Text.RegularExpressions;
@@ -14,11 +15,13 @@ namespace Forward.NetExam.DB
                 return command.ExecuteNonQuery();
         }
 
-        /// <summary>The reader must be disposed before the connection.</summary>
+        /// <summary>
+        /// The reader must be disposed before the connection. Its command is left undisposed, since
+        /// disposing a SQLite command closes its reader; closing the connection frees it.
+        /// </summary>
         public static IDataReader ExecuteReader(this IDbConnection connection, string format, params object[] args)
         {
-            using (var command = CreateCommand(connection, format, args))
-                return command.ExecuteReader();
+            return CreateCommand(connection, format, args).ExecuteReader();
         }
 
         private static IDbCommand CreateCommand(IDbConnection connection, string format, object[] args)
@@ -31,7 +34,7 @@ namespace Forward.NetExam.DB
             {
                 var parameter = command.CreateParameter();
                 parameter.ParameterName = "@p" + i;
-                parameter.Value = args[i];
+                parameter.Value = args[i] ?? DBNull.Value;
                 command.Parameters.Add(parameter);
             }
             return command;
