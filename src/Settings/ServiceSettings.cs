@@ -15,9 +15,10 @@ namespace NetExamClient.Settings
         public static ServiceSettings Current { get; } = new ServiceSettings();
 
         /// <summary>
-        /// The trace listener MainWindow adds, so Trace output goes to the same log.
+        /// The trace listener MainWindow adds, so Trace output goes to the same log, at the level
+        /// the shipped NLog.config keeps.
         /// </summary>
-        public static TraceListener LoggerInstance { get; } = new NLogTraceListener();
+        public static TraceListener LoggerInstance { get; } = new NLogTraceListener { DefaultLogLevel = LogLevel.Info };
 
         public static void LoggerWrite(string text)
         {
