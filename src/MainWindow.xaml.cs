@@ -152,6 +152,7 @@ namespace NetExamClient
                 {
                     LessonPage.Current.Abort();
                 }
+                TicketBonusInfo.Current?.Abort();
 
                 Btn_GetNewQuestion.Visibility = Visibility.Collapsed;
                 ClearInfo();
@@ -191,6 +192,7 @@ namespace NetExamClient
 
             Btn_GetNewQuestion.Visibility = Visibility.Collapsed;
 
+            TicketBonusInfo.Current?.Abort();
             ItIsYou d = new ItIsYou { DataContext = clientInfo };
 
             // The result of the status call is ignored here, so the confirmation page is shown

@@ -52,6 +52,8 @@ namespace NetExamClient {
 
         private void InitializeTimer()
         {
+            // The page was left (Abort) before the ticket came.
+            if (timer == null) return;
             BtnOk.Content = Forward.NetExam.Common.Language.Instance.Get("TicketBonusInfo.Ok", "Ответить на дополнительные вопросы");
             BtnOk.IsEnabled = true;
             spPanel.Opacity = 1;
@@ -100,15 +102,21 @@ namespace NetExamClient {
         void StartBonusSession()
         {
             // Stopped first so later ticks cannot start the session again. Invoke lets this run
-            // from either the timer thread or the UI thread.
-            timer.Enabled = false;
+            // from either the timer thread or the UI thread. A tick already under way when the
+            // page was left starts nothing.
+            timer?.Stop();
             this.Dispatcher.Invoke((Action)delegate()
             {
-                MainWindow.Current.ExecureStartBonusLesson();
+                if (MainWindow.Current.mainFrame.Content == this)
+                    MainWindow.Current.ExecureStartBonusLesson();
             });
         }
 
+        /// <summary>
+        /// Called when the page is left: stops the countdown, or the wait for the ticket.
+        /// </summary>
         public void Abort() {
+            SrvClient.TicketBonusAvailable -= TicketLoaded;
             if (timer != null) {
                 timer.Enabled = false;
                 timer = null;
