@@ -263,17 +263,45 @@ namespace NetExamClient.Service
                 MainWindow.Current.ExecuteDefault();
             }
 
+            /// <summary>
+            /// Whether the page from before a loss is saved and not yet brought back; used on the
+            /// UI thread.
+            /// </summary>
+            private static bool _stateSaved;
+
+            /// <summary>
+            /// One loss is reported twice, by the polling thread and by the first call that fails,
+            /// so the page is saved at the first only. Off the UI thread the work is queued, not
+            /// waited for: the UI thread may be waiting for the failing call (WaitTasks).
+            /// </summary>
             public void OnConnectionLost()
             {
                 ServiceSettings.LoggerWrite("Server: connection lost");
-                MainWindow.Current.SaveState();
-                MainWindow.Current.ExecuteDefault(Text("SrvClient.NoConnectServer", "Нет подключения к серверу."));
+                var window = MainWindow.Current;
+                Action showLoss = () =>
+                {
+                    if (_stateSaved) return;
+                    _stateSaved = true;
+                    window.SaveState();
+                    window.ExecuteDefault(Text("SrvClient.NoConnectServer", "Нет подключения к серверу."));
+                };
+                if (window.Dispatcher.CheckAccess()) showLoss();
+                else window.Dispatcher.BeginInvoke(showLoss);
             }
 
+            /// <summary>
+            /// Brings back the page saved at the loss, once: a restore is reported twice as well.
+            /// </summary>
             public void OnConnectionRestored()
             {
                 ServiceSettings.LoggerWrite("Server: connection restored");
-                MainWindow.Current.RestoreState();
+                var window = MainWindow.Current;
+                window.Dispatcher.BeginInvoke((Action)(() =>
+                {
+                    if (!_stateSaved) return;
+                    _stateSaved = false;
+                    window.RestoreState();
+                }));
             }
 
             public void OnConnectionEstablished()
@@ -283,11 +311,13 @@ namespace NetExamClient.Service
 
             /// <summary>
             /// The workplace is ready for a student: the waiting page, with its own text in place
-            /// of a connection message.
+            /// of a connection message. A page saved at a loss is not brought back: the server has
+            /// dropped that registration.
             /// </summary>
             public void OnRegistered()
             {
                 ServiceSettings.LoggerWrite("Server: workplace registered");
+                _stateSaved = false;
                 MainWindow.Current.ExecuteDefault();
             }
 
