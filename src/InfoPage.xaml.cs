@@ -56,6 +56,9 @@ public partial class InfoPage
             {
                 BtnStart.Content = Forward.NetExam.Common.Language.Instance.Get("InfoPage.Start", "Начать тестирование");
                 BtnStart.IsEnabled = true;
+                // Focus is refused while the button is disabled, so it is given here as well.
+                BtnStart.Focus();
+                System.Windows.Input.Keyboard.Focus(BtnStart);
             });
         };
 
