@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using Forward.NetExam.Common;
+using Forward.Toolkit.WPF.Extensions;
 using NetExamClient.Database;
 using NetExamClient.Settings;
 using SharedNetExam.WCF;
@@ -286,7 +287,7 @@ namespace NetExamClient.Service
                     window.ExecuteDefault(Text("SrvClient.NoConnectServer", "Нет подключения к серверу."));
                 };
                 if (window.Dispatcher.CheckAccess()) showLoss();
-                else window.Dispatcher.BeginInvoke(showLoss);
+                else window.BeginInvokeInUIThread(showLoss);
             }
 
             /// <summary>
@@ -296,12 +297,12 @@ namespace NetExamClient.Service
             {
                 ServiceSettings.LoggerWrite("Server: connection restored");
                 var window = MainWindow.Current;
-                window.Dispatcher.BeginInvoke((Action)(() =>
+                window.BeginInvokeInUIThread(() =>
                 {
                     if (!_stateSaved) return;
                     _stateSaved = false;
                     window.RestoreState();
-                }));
+                });
             }
 
             public void OnConnectionEstablished()
