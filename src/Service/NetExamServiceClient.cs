@@ -227,6 +227,7 @@ namespace NetExamClient.Service
             {
                 NLoggerWrapper.Log("[{0}] SendUserAnswer: no endpoint", ServiceSettings.Current.WorkPlaceNum);
                 OnConnectionLost();
+                throw;
             }
             catch (TimeoutException)
             {
@@ -257,6 +258,7 @@ namespace NetExamClient.Service
             {
                 NLoggerWrapper.Log("[{0}] GetImages: no endpoint", ServiceSettings.Current.WorkPlaceNum);
                 OnConnectionLost();
+                throw;
             }
             catch (TimeoutException)
             {
@@ -269,7 +271,6 @@ namespace NetExamClient.Service
                 NLoggerWrapper.Error("SendActiveBonusBlock", exc);
                 throw;
             }
-            return new List<ImageContract>();
         }
 
         public IAsyncResult BeginGetImages(string id, bool bonusTicket, AsyncCallback callback, object asyncState)
@@ -296,6 +297,7 @@ namespace NetExamClient.Service
             {
                 NLoggerWrapper.Log("[{0}] GetImagesHashes: no endpoint", ServiceSettings.Current.WorkPlaceNum);
                 OnConnectionLost();
+                throw;
             }
             catch (TimeoutException)
             {
@@ -308,7 +310,6 @@ namespace NetExamClient.Service
                 NLoggerWrapper.Error("SendActiveBonusBlock", exc);
                 throw;
             }
-            return new List<Guid>();
         }
 
         public List<ImageContract> GetImage(Guid[] guids, bool bonusTicket)
@@ -324,6 +325,7 @@ namespace NetExamClient.Service
             {
                 NLoggerWrapper.Log("[{0}] GetImage: no endpoint", ServiceSettings.Current.WorkPlaceNum);
                 OnConnectionLost();
+                throw;
             }
             catch (TimeoutException)
             {
@@ -336,7 +338,6 @@ namespace NetExamClient.Service
                 NLoggerWrapper.Error("SendActiveBonusBlock", exc);
                 throw;
             }
-            return new List<ImageContract>();
         }
 
         public void SendActiveBonusBlock(string id, List<int> blocks)

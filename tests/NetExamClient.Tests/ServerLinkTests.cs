@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceModel;
 using System.Threading;
 using NetExamClient.Service;
 using NetExamClient.Settings;
@@ -131,6 +132,9 @@ namespace NetExamClient.Tests
         {
             var events = Connect(1, FreePort());
             Assert.True(events.WaitFor(nameof(IServerEventHandlers.OnConnectionLost)));
+
+            // An answer that cannot reach the server fails for its sender, and is not dropped.
+            Assert.ThrowsAny<CommunicationException>(() => _client.SendUserAnswer("1", false, new AnswerContract[0]));
         }
 
         [Fact]
