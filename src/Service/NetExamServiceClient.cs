@@ -65,6 +65,8 @@ namespace NetExamClient.Service
             var tmpThread = _serverSideEventsThread;
             if (tmpThread != null && !tmpThread.Join(1000))
                 tmpThread.Abort();
+            if (_service.IsValueCreated)
+                _service.Value.CloseSafe();
         }
 
         #endregion IDisposable Members
@@ -747,10 +749,12 @@ namespace NetExamClient.Service
             }
             catch (EndpointNotFoundException)
             {
+                channel.Abort();
                 throw new EndpointNotFoundException();
             }
             catch (TimeoutException)
             {
+                channel.Abort();
                 throw new EndpointNotFoundException();
             }
 

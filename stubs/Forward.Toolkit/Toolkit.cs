@@ -32,6 +32,11 @@ namespace Forward.Toolkit
             get { lock (_lock) return _lazy.Value; }
         }
 
+        public bool IsValueCreated
+        {
+            get { lock (_lock) return _lazy.IsValueCreated; }
+        }
+
         public void InvalidateValue()
         {
             lock (_lock) _lazy = new Lazy<T>(_factory);
