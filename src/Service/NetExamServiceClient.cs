@@ -716,7 +716,11 @@ namespace NetExamClient.Service
                     }
                     Thread.Sleep(timeout);
                 }
-                catch (NullReferenceException) { }
+                catch (NullReferenceException exc)
+                {
+                    NLoggerWrapper.Error("NullReferenceException", exc);
+                    Thread.Sleep(100);
+                }
             }
         }
 
