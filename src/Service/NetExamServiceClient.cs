@@ -912,7 +912,7 @@ namespace NetExamClient.Service
                 : new X509Certificate2(Resources.cert);
 
             clientCredentials.ServiceCertificate.Authentication.CertificateValidationMode =
-                X509CertificateValidationMode.None;
+                X509CertificateValidationMode.PeerOrChainTrust;
             clientCredentials.ServiceCertificate.Authentication.RevocationMode = X509RevocationMode.NoCheck;
         }
 
