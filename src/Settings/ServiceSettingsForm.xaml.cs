@@ -80,7 +80,8 @@ namespace NetExamClient.Settings {
                                                         "Номер рабочего места введен неверно. Введите значение от 1 до максимально допустимого для вашей лицензии.")));
                 return false;
             }
-            if (!int.TryParse(tbPort.Text, out _)) {
+            // A port is a number from 1 to 65535.
+            if (!int.TryParse(tbPort.Text, out var port) || port < 1 || port > 65535) {
                 MsgWindow.Show(this, _num.Get("ServiceSettingsForm.WrongPort", "Номер порта введен неверно."));
                 return false;
             }
@@ -117,8 +118,8 @@ namespace NetExamClient.Settings {
             get {
                 try {
                     return !bindGroup.GetValue(ServiceSettings.Current, "ServerName").Equals(ServiceSettings.Current.ServerName)
-                        || int.Parse((string)bindGroup.GetValue(ServiceSettings.Current, "Port")) != ServiceSettings.Current.Port
-                        || int.Parse((string)bindGroup.GetValue(ServiceSettings.Current, "WorkPlaceNum")) != ServiceSettings.Current.WorkPlaceNum
+                        || Convert.ToInt32(bindGroup.GetValue(ServiceSettings.Current, "Port")) != ServiceSettings.Current.Port
+                        || Convert.ToInt32(bindGroup.GetValue(ServiceSettings.Current, "WorkPlaceNum")) != ServiceSettings.Current.WorkPlaceNum
                         || !(bool)bindGroup.GetValue(ServiceSettings.Current, "RunAutomatically").Equals(ServiceSettings.Current.RunAutomatically);
                 } catch (Exception) {
                     return true;
