@@ -27,6 +27,8 @@ namespace NetExamClient.ViewModels
             _testViewModel = new TestViewModel(this);
             _testInfoViewModel = new TestInfoViewModel(this);
             _userApproveViewModel = new UserApproveViewModel(this);
+            // The initial mode raises no change, so its page is set here.
+            OnModeChanged();
         }
 
         public MainWindowMode Mode

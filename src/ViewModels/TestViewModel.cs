@@ -120,6 +120,8 @@ namespace NetExamClient.ViewModels {
         public void Init(TicketContract ticket, bool force = true) {
             if (Status == TestStatus.InProcess) {
                 if (force) {
+                    // Clear raises Reset without the old items, so their handlers go first.
+                    Questions.ForEach(t => t.PropertyChanged -= this.QuestionPropertyChanged);
                     Questions.Clear();
                     return;
                 }
@@ -176,15 +178,17 @@ namespace NetExamClient.ViewModels {
         }
 
         /// <summary>
-        /// The error limit is checked first, so a fully answered test with too many errors fails.
-        /// If neither ending applies, the status goes back to InProcess.
+        /// Only a running test is decided: before Start and after the end the status stays. The
+        /// error limit is checked first, so a fully answered test with too many errors fails; the
+        /// test is complete when there are visible questions and none of them is unanswered.
         /// </summary>
         private void InvalidateTestStatus() {
+            if (!IsStarted) return;
             if (ErrorCount > MaxErrorCount) {
                 End(true);
                 return;
             }
-            if (Questions.All(x => x.IsVisible && x.UserAnswerState != UserAnswerState.None)) {
+            if (Questions.Any(x => x.IsVisible) && !Questions.Any(x => x.IsVisible && x.UserAnswerState == UserAnswerState.None)) {
                 End(false);
                 return;
             }
