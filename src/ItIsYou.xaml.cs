@@ -48,6 +48,12 @@ public partial class ItIsYou
 
     void ExecuteSendData(bool IsOk)
     {
+        // Without client info there is nothing to confirm or send: the waiting page comes back.
+        if (SrvClient.ClientInfo == null)
+        {
+            MainWindow.Current.ExecuteDefault("", true, true);
+            return;
+        }
         // IsOk must be set before ItIsMe, which sends the client info.
         SrvClient.ClientInfo.IsOk = IsOk;
         SrvClient.ItIsMe();
@@ -58,14 +64,14 @@ public partial class ItIsYou
     }
 
     /// <summary>
-    /// Preview handler: Right moves focus Left and Left moves it Right; Multiply moves focus to the
-    /// previous element.
+    /// Preview handler: Right and Left move focus that way; Multiply moves focus to the previous
+    /// element.
     /// </summary>
     private void ItIsYou_OnKeyDown(object sender, KeyEventArgs e)
     {
         //changeFocus
-        if (e.Key == Key.Right) this.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Left));
-        if (e.Key == Key.Left) this.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Right));
+        if (e.Key == Key.Right) this.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Right));
+        if (e.Key == Key.Left) this.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Left));
         if (e.Key == Key.Multiply) this.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Previous));
     }
 

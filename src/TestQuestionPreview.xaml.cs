@@ -213,11 +213,11 @@ namespace NetExamClient
         {
             if (e.Key == Key.Right)
             {
-                MoveFocus(new TraversalRequest(FocusNavigationDirection.Left));
+                MoveFocus(new TraversalRequest(FocusNavigationDirection.Right));
             }
             if (e.Key == Key.Left)
             {
-                MoveFocus(new TraversalRequest(FocusNavigationDirection.Right));
+                MoveFocus(new TraversalRequest(FocusNavigationDirection.Left));
             }
             if (e.Key == Key.Multiply)
             {
