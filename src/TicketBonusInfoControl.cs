@@ -125,7 +125,11 @@ namespace NetExamClient {
 
         private void TicketBonusInfo_OnPreviewKeyDown(object sender, KeyEventArgs e) {
             if (e.Key == Key.Return) {
-                StartBonusSession();
+                // Nothing until the ticket is in and the button enabled; handled, so the focused
+                // button does not start the session a second time.
+                if (BtnOk.IsEnabled)
+                    StartBonusSession();
+                e.Handled = true;
             }
         }
     }
