@@ -355,7 +355,7 @@ namespace NetExamClient
             }
             else if (LessonUtility.TryAgain)
             {
-                MainWindow.Current.tbQuestionInfo.Text = $"{questions.Count(q => LessonUtility.BonusBlocks.Contains(q.BlockNum)) - questions.Count(q => q.IsAnswered)}";
+                MainWindow.Current.tbQuestionInfo.Text = $"{questions.Count(q => LessonUtility.BonusBlocks.Contains(q.BlockNum) && !q.IsAnswered)}";
             }
             else
             {
@@ -410,15 +410,15 @@ namespace NetExamClient
         {
             get
             {
-                return QuestionsView.Items.Count / ColumnCount;
+                // A last row that is not full still counts.
+                return (QuestionsView.Items.Count + ColumnCount - 1) / ColumnCount;
             }
         }
         public int ItemHeight
         {
             get
             {
-                // At least one row is used as divisor, so fewer than five items do not divide by
-                // zero.
+                // At least one row is used as divisor, so an empty list does not divide by zero.
                 return (int)(int)QuestionsView.ActualHeight /(RowCount > 0 ? RowCount : 1);
             }
         }
