@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace NetExamClient.Converters
 {
@@ -36,11 +37,13 @@ namespace NetExamClient.Converters
                     // Handlers are static, so no instance reference is held by the behavior
                     // itself.
                     img.Unloaded += OnImageUnloaded;
+                    img.Loaded += OnImageLoaded;
                     img.DataContextChanged += OnDataContextChanged;
                 }
                 else
                 {
                     img.Unloaded -= OnImageUnloaded;
+                    img.Loaded -= OnImageLoaded;
                     img.DataContextChanged -= OnDataContextChanged;
                 }
             }
@@ -52,8 +55,17 @@ namespace NetExamClient.Converters
         }
 
         /// <summary>
-        /// Clearing here means a rebinding Source must be set again after the new DataContext
-        /// arrives.
+        /// A bound Source dropped at unload is read again when the image is shown again.
+        /// </summary>
+        private static void OnImageLoaded(object sender, RoutedEventArgs e)
+        {
+            var img = (Image)sender;
+            if (img.Source == null)
+                BindingOperations.GetBindingExpression(img, Image.SourceProperty)?.UpdateTarget();
+        }
+
+        /// <summary>
+        /// Runs before the Source binding reads the new DataContext, which sets the new picture.
         /// </summary>
         private static void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
@@ -62,7 +74,8 @@ namespace NetExamClient.Converters
 
         private static void Clear(Image img)
         {
-            img.Source = null; // detach bitmap
+            // Detaches the bitmap; a current value, unlike a local one, keeps the Source binding.
+            img.SetCurrentValue(Image.SourceProperty, null);
         }
     }
 }
