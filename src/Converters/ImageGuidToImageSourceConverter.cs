@@ -75,7 +75,7 @@ namespace NetExamClient.Converters
             {
                 if (!IsCaching)
                     return;
-                var bytes = ImageService.Instance.GetImageById(guid, thumbnail);
+                var bytes = ImageService.Instance.GetImageByHash(guid, thumbnail);
                 Guid id = guid;
                 Application.Current.Dispatcher.BeginInvoke(() =>
                 {
@@ -113,12 +113,14 @@ namespace NetExamClient.Converters
                 {
                     return Cache[guid];
                 }
-                var image = ConvertBytesToImage(ImageService.Instance.GetImageById(guid, parameter == null));
-                // Only thumbnail requests are stored. A failed decode stores null, and later hits
-                // for that Guid return null without loading it again.
+                var image = ConvertBytesToImage(ImageService.Instance.GetImageByHash(guid, parameter == null));
+                // Only thumbnail requests are stored, and the cache is marked as holding
+                // thumbnails, so a full-size request does not take one. A failed decode stores
+                // null, and later hits for that Guid return null without loading it again.
                 if (parameter == null)
                 {
                     Cache[guid] = image;
+                    Thumbnails = true;
                 }
 
                 if (image != null)

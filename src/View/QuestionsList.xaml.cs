@@ -61,6 +61,8 @@ namespace NetExamClient.View
             ButtonNextCommand = new RoutedUICommand();
             // This must be nonzero before the page is computed below, where it is the divisor.
             QuestionsOnPage = 20;
+            // Each list has its own page collection; the property's default is shared by all.
+            QuestionsPage = new ObservableCollection<QuestionViewModel>();
             InitializeComponent();
 
             IViewModelManager viewModelManager = ServiceLocator.Default.ResolveType<IViewModelManager>();
@@ -157,8 +159,10 @@ namespace NetExamClient.View
                 ++index;
             }
 
-            // The view is rebuilt so that items replaced by index are drawn again.
+            // The view is rebuilt so that items replaced by index are drawn again; the layout
+            // pass makes its containers again, so the loop below can show or hide each one.
             Questions.Items.Refresh();
+            Questions.UpdateLayout();
 
             // Slots from totalCount on still hold items left over from a longer earlier page. They
             // stay in QuestionsPage up to QuestionsOnPage and are only hidden, and Hidden, unlike
@@ -398,10 +402,10 @@ namespace NetExamClient.View
                 }
                 if (questionViewModel != null)
                 {
-                    // Only a question with a container on the shown page is selected and focused,
-                    // so the arrow keys never switch pages.
+                    // Only a question shown on the page is selected and focused (a hidden slot
+                    // holds one of another page), so the arrow keys never switch pages.
                     ListBoxItem item = (ListBoxItem)Questions.ItemContainerGenerator.ContainerFromItem(questionViewModel);
-                    if (item != null)
+                    if (item != null && item.Visibility == Visibility.Visible)
                     {
                         Questions.SelectedItem = questionViewModel;
                         item.Focus();

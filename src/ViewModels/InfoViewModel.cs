@@ -192,7 +192,7 @@ namespace NetExamClient.ViewModels
 						    SrvClient.ClientInfo.TestProcedure == e_test_procedures.InnerNewExam)
 						{
 							urls = new[] { "Old", "New" };
-							url = String.Format("Info/{0}.html", urls[(Int32) SrvClient.ClientInfo.TestProcedure]);
+							url = String.Format("Info/{0}.html", urls[SrvClient.ClientInfo.TestProcedure == e_test_procedures.InnerOldExam ? 0 : 1]);
 						}
 					}
 					// Rule pages are read from an Info folder next to the entry executable, such

@@ -82,6 +82,9 @@ namespace NetExamClient.Views {
       }
     }
 
+    // Whether the last failed fill has already reloaded the page.
+    private static bool s_reloaded;
+
     /// <summary>
     /// After every navigation, the inner HTML of the Category and NameAndBirthday elements is used
     /// as a format string. For example, "Category {0}" with StudentCategory "B" becomes "Category
@@ -114,10 +117,14 @@ namespace NetExamClient.Views {
         html = nameAndBirthday.innerHTML;
         s_logger.Debug("I: BrowserOnNavigated:nameAndBirthday.innerHTML");
         nameAndBirthday.innerHTML = string.Format(html, model.StudentName, model.StudentBirthday.ToShortDateString());
+        s_reloaded = false;
       } catch (Exception e) {
-        // Any failure, such as a missing element, stray braces or no view model, reloads the
-        // current url. That raises Navigated again and retries the fill.
+        // A failure, such as no view model yet, reloads the current url once. That raises
+        // Navigated again and retries the fill; a page that fails again (a missing element or
+        // stray braces) is left as it is.
         s_logger.Error(e, "BrowserOnNavigated:");
+        s_reloaded = !s_reloaded;
+        if (!s_reloaded) return;
         var browser = sender as WebBrowser;
         var doc = (HTMLDocument)browser.Document;
         browser.Source = new Uri(doc.url, UriKind.Absolute);
