@@ -15,7 +15,7 @@ public partial class ItIsYou
         BtnCancel.Content = Forward.NetExam.Common.Language.Instance.Get("ItIsYou.Cancel", "Отмена");
         // Without client info the inspector name is left unchanged.
         if (SrvClient.ClientInfo == null) return;
-        MainWindow.Current.tbInsperctorName.Text = SrvClient.ClientInfo.InspectorName;
+        MainWindow.Current.tbInspectorName.Text = SrvClient.ClientInfo.InspectorName;
     }
 
     protected override void OnKeyDown(KeyEventArgs e)

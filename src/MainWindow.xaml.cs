@@ -264,18 +264,18 @@ namespace NetExamClient
             }
         }
 
-        public void ExecureStartBonusLesson()
+        public void ExecuteStartBonusLesson()
         {
             Btn_GetNewQuestion.Visibility = Visibility.Collapsed;
             tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
-            ServiceSettings.LoggerWrite("Окно - дополнительные вопросы (ExecureStartBonusLesson)");
+            ServiceSettings.LoggerWrite("Окно - дополнительные вопросы (ExecuteStartBonusLesson)");
 
             var lesson = new LessonPage();
             lesson.LoadQuestions(LoadQuestionType.TicketBonus);
             mainFrame.Content = lesson;
         }
 
-        public void ExecureViewErrors(bool waitingForNewTicket)
+        public void ExecuteViewErrors(bool waitingForNewTicket)
         {
             if (SrvClient.Ticket != null)
             {
@@ -305,7 +305,7 @@ namespace NetExamClient
                     tbInfo.Text = Forward.NetExam.Common.Language.Instance.Get("MainWindow.SelectQuestionByPicture", "Для выбора вопроса нажмите на его изображение или используйте стрелки на клавиатуре для перемещения по списку вопросов и клавишу <Enter> для выбора.");
                 }
 
-                ServiceSettings.LoggerWrite("Окно - просморт ошибок (ExecureViewErrors)");
+                ServiceSettings.LoggerWrite("Окно - просморт ошибок (ExecuteViewErrors)");
                 var lesson = new LessonPage();
                 lesson.LoadQuestions(LoadQuestionType.ViewErrors);
                 mainFrame.Content = lesson;
@@ -360,7 +360,7 @@ namespace NetExamClient
         void UpdateInfo()
         {
             tbWorkPlaceNum.Text = ServiceSettings.Current.WorkPlaceNum.ToString();
-            tbInsperctorName.Text = SrvClient.ClientInfo.InspectorName;
+            tbInspectorName.Text = SrvClient.ClientInfo.InspectorName;
 
             TestProcedure = SrvClient.ClientInfo.TestProcedure;
 
@@ -399,7 +399,7 @@ namespace NetExamClient
         {
             // The workplace number is kept because it belongs to the machine, not the candidate.
             tbWorkPlaceNum.Text = ServiceSettings.Current.WorkPlaceNum.ToString();
-            tbInsperctorName.Text = string.Empty;
+            tbInspectorName.Text = string.Empty;
             tbMetodik.Text = string.Empty;
             tbStudentName.Text = string.Empty;
             tbCategoryName.Text = string.Empty;
@@ -426,7 +426,7 @@ namespace NetExamClient
             if(SrvClient.ExplicitTicketMode)
             {
                 SrvClient.RequestNewTicket();
-                MainWindow.Current.ExecureViewErrors(true);
+                MainWindow.Current.ExecuteViewErrors(true);
             }
             else
             {

@@ -62,7 +62,7 @@ namespace NetExamClient
 
         private void BtnShowErrors_Click(object sender, RoutedEventArgs e)
         {
-            MainWindow.Current.ExecureViewErrors(false);
+            MainWindow.Current.ExecuteViewErrors(false);
         }
 
         private void BtnGetNewTicket_Click(object sender, RoutedEventArgs e)
@@ -72,7 +72,7 @@ namespace NetExamClient
             if (Service.SrvClient.ExplicitTicketMode)
             {
                Service.SrvClient.RequestNewTicket();
-                MainWindow.Current.ExecureViewErrors(true);
+                MainWindow.Current.ExecuteViewErrors(true);
             }
             else
             {

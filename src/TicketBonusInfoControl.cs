@@ -108,7 +108,7 @@ namespace NetExamClient {
             this.Dispatcher.Invoke((Action)delegate()
             {
                 if (MainWindow.Current.mainFrame.Content == this)
-                    MainWindow.Current.ExecureStartBonusLesson();
+                    MainWindow.Current.ExecuteStartBonusLesson();
             });
         }
 
