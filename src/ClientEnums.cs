@@ -11,7 +11,7 @@ namespace NetExamClient
     /// <summary>
     /// Receives the ClientInfo that comes with the it-is-you notification.
     /// </summary>
-    public delegate void ExecutedIsIsYouEventHandler(SharedNetExam.WCF.ClientInfo clientInfo);
+    public delegate void ExecutedItIsYouEventHandler(SharedNetExam.WCF.ClientInfo clientInfo);
     public delegate void TicketLoadedHandler();
     public delegate void SaveStateHandler();
     public delegate void RestoreStateHandler();

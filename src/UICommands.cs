@@ -8,7 +8,7 @@ namespace NetExamClient
     /// </summary>
     static class UICommands
     {
-        public static RoutedUICommand AcceptAnswerCommand { get { return _asseptAnswerCommand; } }
+        public static RoutedUICommand AcceptAnswerCommand { get { return _acceptAnswerCommand; } }
 
         public static RoutedUICommand SelectAnswerCommand { get { return _selectAnswerCommand; } }
 
@@ -16,10 +16,7 @@ namespace NetExamClient
 
         public static RoutedUICommand ReturnToQuestionListCommand { get { return _returnToQuestionListCommand; } }
 
-        /// <summary>
-        /// The field name differs in spelling from its property, so search by the property name.
-        /// </summary>
-        static readonly RoutedUICommand _asseptAnswerCommand = new RoutedUICommand();
+        static readonly RoutedUICommand _acceptAnswerCommand = new RoutedUICommand();
 
         static readonly RoutedUICommand _selectAnswerCommand = new RoutedUICommand();
 

@@ -42,12 +42,12 @@ namespace NetExamClient.Converters
                 new Uri("pack://application:,,,/Pics/" + CommonConfiguration.ThemeStyleName + "/default_pic_preview.png"));
         }
 
-        public static BitmapImage ConvertBytesToImage(byte[] bvalue)
+        public static BitmapImage ConvertBytesToImage(byte[] bytes)
         {
-            if (bvalue == null) return null;
+            if (bytes == null) return null;
             // The stream is left open on purpose. BitmapImage with the default cache option reads
             // StreamSource lazily, so closing it could break decoding.
-            var stream = new MemoryStream(bvalue);
+            var stream = new MemoryStream(bytes);
             var image = new BitmapImage();
             image.BeginInit();
             image.StreamSource = stream;

@@ -133,19 +133,19 @@ namespace NetExamClient.Converters
         /// <summary>
         /// Конвертирование массива байтов изображения в объект BitmapImage.
         /// </summary>
-        /// <param name="bvalue">Байты изображения.</param>
+        /// <param name="bytes">Байты изображения.</param>
         /// <returns></returns>
-        private static BitmapImage ConvertBytesToImage(byte[] bvalue)
+        private static BitmapImage ConvertBytesToImage(byte[] bytes)
         {
             // Для использования требуется добавить зависимости WindowsBase и PresentationCore.
-            if (bvalue == null)
+            if (bytes == null)
                 return null;
 
             try
             {
                 var img = new BitmapImage();
 
-                using (var ms = new MemoryStream(bvalue))
+                using (var ms = new MemoryStream(bytes))
                 {
                     // Загрузка рисунка должна обязательно находиться в блоке BeginInit(); ... EndInit();
                     img.BeginInit();

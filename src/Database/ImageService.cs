@@ -44,7 +44,7 @@ namespace NetExamClient.Database
                 _dbPath = isoStore.GetFullPath("content.sdf");
                 if (App.UsePreCachedImages)
                 {
-                    PrepairDatabase();
+                    PrepareDatabase();
                 }
             }
             catch (Exception ex)
@@ -56,7 +56,7 @@ namespace NetExamClient.Database
         /// <summary>
         /// Do nothing. Ensures constructor is called in CLI. Needed for debugging images cache
         /// </summary>
-        public void Foo()
+        public void EnsureCreated()
         {
             Trace.WriteLine("ImageService pseudo initializer is running");
         }
@@ -120,7 +120,7 @@ namespace NetExamClient.Database
             return null;
         }
 
-        void PrepairDatabase()
+        void PrepareDatabase()
         {
             // A content.sdf next to the working directory is a pre-built database. It replaces the
             // isolated-storage copy, is upgraded to 4.0 and gets hashes backfilled, and runs once
@@ -147,9 +147,9 @@ namespace NetExamClient.Database
             {
                 return;
             }
-            using (var en = new SqlCeEngine(cs))
+            using (var engine = new SqlCeEngine(cs))
             {
-                en.CreateDatabase();
+                engine.CreateDatabase();
             }
         }
 
@@ -260,9 +260,9 @@ namespace NetExamClient.Database
 
         static void CreateDatabaseFile(string connectionString)
         {
-            using (var en = new SqlCeEngine(connectionString))
+            using (var engine = new SqlCeEngine(connectionString))
             {
-                en.CreateDatabase();
+                engine.CreateDatabase();
             }
         }
 
