@@ -93,7 +93,7 @@ namespace NetExamClient
             // Deferred to render priority so the tile list is visible again before focus moves.
             // Outside error review the next unanswered question is chosen; in error review any
             // question.
-            this.Dispatcher.BeginInvoke(() => GotoNextItem(false, true.Equals(LoadQuestionType != LoadQuestionType.ViewErrors) ? false : (bool?)null), DispatcherPriority.Render);
+            this.Dispatcher.BeginInvoke(() => GotoNextItem(false, LoadQuestionType != LoadQuestionType.ViewErrors ? false : (bool?)null), DispatcherPriority.Render);
         }
         #region Methods
         public static ObservableCollection<QuestionContract> _debugContracts = new ObservableCollection<QuestionContract>();
@@ -402,8 +402,7 @@ namespace NetExamClient
         {
             get
             {
-                var quatient = 5;
-                return quatient;
+                return 5;
             }
         }
         public int RowCount
@@ -419,12 +418,12 @@ namespace NetExamClient
             get
             {
                 // At least one row is used as divisor, so an empty list does not divide by zero.
-                return (int)(int)QuestionsView.ActualHeight /(RowCount > 0 ? RowCount : 1);
+                return (int)QuestionsView.ActualHeight /(RowCount > 0 ? RowCount : 1);
             }
         }
         #endregion
         private object mouseDown = null;
-        private void Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void QuestionBorder_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             mouseDown = sender;
             e.Handled = true;
@@ -490,18 +489,18 @@ namespace NetExamClient
         /// </summary>
         public double ConvertX(ListBoxItem value)
         {
-            var array1 = new int[] { 0, 5, 10, 15, 20, 25 };
-            var array2 = new int[] { 4, 9, 14, 19, 24, 29 };
+            var firstColumnIndexes = new int[] { 0, 5, 10, 15, 20, 25 };
+            var lastColumnIndexes = new int[] { 4, 9, 14, 19, 24, 29 };
 
             var contract = value.DataContext as QuestionContract;
 
 
             var itemIndex = Current.QuestionsView.Items.IndexOf(contract);
-            if (array1.Contains(itemIndex))
+            if (firstColumnIndexes.Contains(itemIndex))
             {
                 return 0;
             }
-            if (array2.Contains(itemIndex))
+            if (lastColumnIndexes.Contains(itemIndex))
             {
                 return Current.ItemWidth;
             }
@@ -511,16 +510,16 @@ namespace NetExamClient
         {
             var contract = value.DataContext as QuestionContract;
             // With exactly five items there is a single row, so the zoom is centred vertically.
-            if (Current.QuestionsView.Items.Count == 5)
+            if (Current.QuestionsView.Items.Count == Current.ColumnCount)
             {
                 return Current.ItemHeight / 2;
             }
             var itemIndex = Current.QuestionsView.Items.IndexOf(contract);
-            if (itemIndex >= Current.QuestionsView.Items.Count - 5)
+            if (itemIndex >= Current.QuestionsView.Items.Count - Current.ColumnCount)
             {
                 return Current.ItemHeight;
             }
-            if (itemIndex <= 4)
+            if (itemIndex < Current.ColumnCount)
             {
                 return 0;
             }
@@ -569,11 +568,11 @@ namespace NetExamClient
         /// isAnswers null takes any question; false or true takes only questions with that answered
         /// state. The search first looks after the selected one, then wraps from the start.
         /// </summary>
-        private void GotoNextItem(bool revers, bool? isAnswers)
+        private void GotoNextItem(bool reverse, bool? isAnswers)
         {
             QuestionContract nextItem = null;
             bool found = false;
-            var items = revers ? QuestionsView.ItemsSource.Cast<QuestionContract>().Reverse() : QuestionsView.ItemsSource.Cast<QuestionContract>();
+            var items = reverse ? QuestionsView.ItemsSource.Cast<QuestionContract>().Reverse() : QuestionsView.ItemsSource.Cast<QuestionContract>();
             //пробуем найти следуюший вопрос у которого состоние, такое же как и у выбранного
             foreach (var item in items)
             {
@@ -642,7 +641,7 @@ namespace NetExamClient
         /// The panel is kept from its Loaded event because GotoNextItem needs it to build
         /// containers.
         /// </summary>
-        private void FrameworkElement_OnLoaded(object sender, RoutedEventArgs e)
+        private void VirtualizingWrapPanel_OnLoaded(object sender, RoutedEventArgs e)
         {
             virtualizingWrapPanel = sender as VirtualizingWrapPanel;
         }
