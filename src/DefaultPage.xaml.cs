@@ -32,7 +32,7 @@ public partial class DefaultPage
         MainWindow.Current.Close();
     }
 
-    private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
+    private void BtnDebug_Click(object sender, RoutedEventArgs e)
     {
         MainWindow.Current.ExecuteDebug();
     }

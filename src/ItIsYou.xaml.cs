@@ -46,7 +46,7 @@ public partial class ItIsYou
         ExecuteSendData(false);
     }
 
-    void ExecuteSendData(bool IsOk)
+    void ExecuteSendData(bool isOk)
     {
         // Without client info there is nothing to confirm or send: the waiting page comes back.
         if (SrvClient.ClientInfo == null)
@@ -55,9 +55,9 @@ public partial class ItIsYou
             return;
         }
         // IsOk must be set before ItIsMe, which sends the client info.
-        SrvClient.ClientInfo.IsOk = IsOk;
+        SrvClient.ClientInfo.IsOk = isOk;
         SrvClient.ItIsMe();
-        if (IsOk)
+        if (isOk)
             MainWindow.Current.ExecuteInfo();
         else
             MainWindow.Current.ExecuteDefault("", true, true);
@@ -75,7 +75,7 @@ public partial class ItIsYou
         if (e.Key == Key.Multiply) this.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Previous));
     }
 
-    void InfoPage_OnLoaded(object sender, RoutedEventArgs e)
+    void ItIsYou_OnLoaded(object sender, RoutedEventArgs e)
     {
         BtnOk.Focus();
         System.Windows.Input.Keyboard.Focus(BtnOk);

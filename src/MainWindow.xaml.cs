@@ -79,7 +79,7 @@ namespace NetExamClient
                 // shown.
                 if (ServiceSettings.Current.WorkPlaceNum < 1)
                 {
-                    MsgWindow.Show(string.Format(Forward.NetExam.Common.Language.Instance.Get("MainWindow.NumberWorkPlace", "Номер рабочего места введен неверно. Введите значение от 1 до максимально допустимого для вашей лицензии.")), "", MsgWindowType.Ok);
+                    MsgWindow.Show(Forward.NetExam.Common.Language.Instance.Get("MainWindow.NumberWorkPlace", "Номер рабочего места введен неверно. Введите значение от 1 до максимально допустимого для вашей лицензии."), "", MsgWindowType.Ok);
                     System.Windows.Application.Current.Shutdown();
                     return;
                 }
@@ -193,13 +193,13 @@ namespace NetExamClient
             Btn_GetNewQuestion.Visibility = Visibility.Collapsed;
 
             TicketBonusInfo.Current?.Abort();
-            ItIsYou d = new ItIsYou { DataContext = clientInfo };
+            ItIsYou itIsYou = new ItIsYou { DataContext = clientInfo };
 
             // The result of the status call is ignored here, so the confirmation page is shown
             // even if the server rejects it.
             SetStatus(ClientTestingStatus.WaitConfirmPersonalInfo);
 
-            mainFrame.Content = d;
+            mainFrame.Content = itIsYou;
         }
 
         public void ExecuteInfo()

@@ -13,17 +13,17 @@ namespace NetExamClient.Converters
         {
             // Parameter modes: 0 and 1 react to error-review mode, 3 to preview. A null parameter
             // means 0, and text that isn't a number throws.
-            int x = int.Parse((parameter ?? "0").ToString());
+            int mode = int.Parse((parameter ?? "0").ToString());
             LessonPage page = LessonPage.Current;
-            if (x == 1 && page != null && page.LoadQuestionType != LoadQuestionType.ViewErrors)
+            if (mode == 1 && page != null && page.LoadQuestionType != LoadQuestionType.ViewErrors)
             {
                 return false;
             }
-            if (x == 0 && page != null && page.LoadQuestionType == LoadQuestionType.ViewErrors)
+            if (mode == 0 && page != null && page.LoadQuestionType == LoadQuestionType.ViewErrors)
             {
                 return true;
             }
-            if (x == 3 && page != null)
+            if (mode == 3 && page != null)
             {
                 return page.QuestionPreview.TestQuestionPreviewMode == TestQuestionPreviewMode.Preview;
             }

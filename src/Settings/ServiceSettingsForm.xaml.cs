@@ -55,9 +55,9 @@ namespace NetExamClient.Settings {
         /// SetValue with an unchanged value raises no further callback, so this round trip ends.
         /// </summary>
         private static void RunAutomaticallyPropertyChangedCallback(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs) {
-            var sett = dependencyObject as ServiceSettingsForm;
-            if (sett != null) {
-                sett.RunAutomatically = (bool)dependencyPropertyChangedEventArgs.NewValue;
+            var form = dependencyObject as ServiceSettingsForm;
+            if (form != null) {
+                form.RunAutomatically = (bool)dependencyPropertyChangedEventArgs.NewValue;
             }
         }
 
@@ -65,10 +65,10 @@ namespace NetExamClient.Settings {
         /// Checks the raw text box values before the binding group commits them.
         /// </summary>
         private bool Validate() {
-            var _num = Forward.Toolkit.Localization.Language.Instance;
+            var language = Forward.Toolkit.Localization.Language.Instance;
 
             if (String.IsNullOrWhiteSpace(tbServerName.Text)) {
-                MsgWindow.Show(this, _num.Get("ServiceSettingsForm.Number", "Введите имя сервера."));
+                MsgWindow.Show(this, language.Get("ServiceSettingsForm.Number", "Введите имя сервера."));
                 return false;
             }
 
@@ -76,13 +76,13 @@ namespace NetExamClient.Settings {
             // rejected.
             if (!int.TryParse(tbWorkPlaceNum.Text, out _) || int.Parse(tbWorkPlaceNum.Text) < 1) {
                 MsgWindow.Show(this,
-                                 string.Format(_num.Get("ServiceSettingsForm.OneTwo",
-                                                        "Номер рабочего места введен неверно. Введите значение от 1 до максимально допустимого для вашей лицензии.")));
+                                 language.Get("ServiceSettingsForm.OneTwo",
+                                              "Номер рабочего места введен неверно. Введите значение от 1 до максимально допустимого для вашей лицензии."));
                 return false;
             }
             // A port is a number from 1 to 65535.
             if (!int.TryParse(tbPort.Text, out var port) || port < 1 || port > 65535) {
-                MsgWindow.Show(this, _num.Get("ServiceSettingsForm.WrongPort", "Номер порта введен неверно."));
+                MsgWindow.Show(this, language.Get("ServiceSettingsForm.WrongPort", "Номер порта введен неверно."));
                 return false;
             }
             return true;
@@ -106,7 +106,7 @@ namespace NetExamClient.Settings {
 
         internal static string AddressString {
             get {
-                return $@"net.tcp://{ServiceSettings.Current.ServerName}:{ServiceSettings.Current.Port}/{"NetExamService"}";
+                return $@"net.tcp://{ServiceSettings.Current.ServerName}:{ServiceSettings.Current.Port}/NetExamService";
             }
         }
 
@@ -120,7 +120,7 @@ namespace NetExamClient.Settings {
                     return !bindGroup.GetValue(ServiceSettings.Current, "ServerName").Equals(ServiceSettings.Current.ServerName)
                         || Convert.ToInt32(bindGroup.GetValue(ServiceSettings.Current, "Port")) != ServiceSettings.Current.Port
                         || Convert.ToInt32(bindGroup.GetValue(ServiceSettings.Current, "WorkPlaceNum")) != ServiceSettings.Current.WorkPlaceNum
-                        || !(bool)bindGroup.GetValue(ServiceSettings.Current, "RunAutomatically").Equals(ServiceSettings.Current.RunAutomatically);
+                        || !bindGroup.GetValue(ServiceSettings.Current, "RunAutomatically").Equals(ServiceSettings.Current.RunAutomatically);
                 } catch (Exception) {
                     return true;
                 }
@@ -141,7 +141,7 @@ namespace NetExamClient.Settings {
                         tbTestResult.Text = Forward.Toolkit.Localization.Language.Instance.Get("ServiceSettingsForm.Connected", "Подключение установлено");
                         tbTestResult.Foreground = Brushes.Green;
                     } else
-                        throw new Exception((string)(LocalizableString.Create("SrvClient.NoRegister", "Сервер не подтвердил регистрацию рабочего места") + (@" " + tbWorkPlaceNum.Text)));
+                        throw new Exception(LocalizableString.Create("SrvClient.NoRegister", "Сервер не подтвердил регистрацию рабочего места") + " " + tbWorkPlaceNum.Text);
                 }
             } catch (System.ServiceModel.EndpointNotFoundException) {
                 // An unreachable endpoint gets its own message, without exception text.
