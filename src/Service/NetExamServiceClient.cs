@@ -34,9 +34,9 @@ namespace NetExamClient.Service
 
         private RegistrationStatus _registrationStatus;
 
-        internal NetExamServiceClient(string addressString, IServerEventHandlers _handlers = null)
+        internal NetExamServiceClient(string addressString, IServerEventHandlers eventHandlers = null)
         {
-            _eventHandlers = _handlers;
+            _eventHandlers = eventHandlers;
             _id = ServiceSettings.Current.WorkPlaceNum.ToString();
 
             _service = new LazyEx<ChannelFactory<INetExamService>>(() =>
@@ -477,8 +477,7 @@ namespace NetExamClient.Service
         {
             try
             {
-                var action = new Action<INetExamService>(x => x.Ping());
-                CallServer(action);
+                CallServer(x => x.Ping());
                 OnConnectionEstablished();
             }
             catch (EndpointNotFoundException)
@@ -588,7 +587,7 @@ namespace NetExamClient.Service
             var lostConnection = false;
             var serverIsBusy = false;
 
-            var hndlrs = _eventHandlers;
+            var handlers = _eventHandlers;
             var stopEvent = _eventsThreadStopEvent;
             var unsuccessfulRegistrationLimit = 5;
             while (!stopEvent.Wait(0))
@@ -616,7 +615,7 @@ namespace NetExamClient.Service
                                 NLoggerWrapper.Log("Client is still registred. Registration status: " + _registrationStatus.ToString());
                                 if (_registrationStatus == RegistrationStatus.Success)
                                 {
-                                    ThreadPool.QueueUserWorkItem(o => hndlrs.OnConnectionRestored());
+                                    ThreadPool.QueueUserWorkItem(o => handlers.OnConnectionRestored());
                                 }
                             }
                         }
@@ -630,7 +629,7 @@ namespace NetExamClient.Service
                                 case RegistrationStatus.Misconfigurated:
                                     if (unsuccessfulRegistrationLimit-- < 0)
                                     {
-                                        hndlrs.OnRegistrationRejected();
+                                        handlers.OnRegistrationRejected();
                                         stopEvent.Set();
                                     }
                                     else
@@ -642,7 +641,7 @@ namespace NetExamClient.Service
                                     _registrationStatus = RegistrationStatus.NotRegistered;
                                     break;
                                 case RegistrationStatus.Success:
-                                    hndlrs.OnRegistered();
+                                    handlers.OnRegistered();
                                     _registrationStatus = RegistrationStatus.Success;
                                     break;
                             }
@@ -656,7 +655,7 @@ namespace NetExamClient.Service
                         if (serverIsBusy)
                         {
                             serverIsBusy = false;
-                            ThreadPool.QueueUserWorkItem(o => hndlrs.OnServerIsAvailable());
+                            ThreadPool.QueueUserWorkItem(o => handlers.OnServerIsAvailable());
                         }
                         if (lostConnection)
                         {
@@ -672,7 +671,7 @@ namespace NetExamClient.Service
                         if (!lostConnection)
                         {
                             lostConnection = true;
-                            ThreadPool.QueueUserWorkItem(o => hndlrs.OnConnectionLost());
+                            ThreadPool.QueueUserWorkItem(o => handlers.OnConnectionLost());
                         }
 
                         timeout = 1000;
@@ -683,7 +682,7 @@ namespace NetExamClient.Service
                         if (!serverIsBusy)
                         {
                             serverIsBusy = true;
-                            ThreadPool.QueueUserWorkItem(o => hndlrs.OnServerIsBusy());
+                            ThreadPool.QueueUserWorkItem(o => handlers.OnServerIsBusy());
                         }
                         
                         // It is already passed at least _serverSideEventsFetchTimeout, so no need to wait.
@@ -700,7 +699,7 @@ namespace NetExamClient.Service
                             if (!lostConnection)
                             {
                                 lostConnection = true;
-                                ThreadPool.QueueUserWorkItem(o => hndlrs.OnConnectionLost());
+                                ThreadPool.QueueUserWorkItem(o => handlers.OnConnectionLost());
                             }
                         }
                         else
@@ -870,8 +869,8 @@ namespace NetExamClient.Service
                     continue;
                 }
 
-                var @switch = evt as SwitchPCOffEvent;
-                if (@switch != null)
+                var switchPCOffEvent = evt as SwitchPCOffEvent;
+                if (switchPCOffEvent != null)
                 {
                     invokator += () => _eventHandlers.OnSwitchPCOffRequest();
                     continue;
@@ -924,7 +923,7 @@ namespace NetExamClient.Service
 
         #endregion Server Communication
 
-        #region Channel events hadling
+        #region Channel events handling
 
         private void OnChannelCorrupted(object sender, EventArgs e)
         {

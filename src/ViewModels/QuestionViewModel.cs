@@ -66,7 +66,7 @@ namespace NetExamClient.ViewModels
         {
             get { return _selectedAnswer; }
             // Set to null to clear every answer and reset the state to None.
-            set { UpdateProperty(() => SelectedAnswer, ref _selectedAnswer, (AnswerViewModel)value, InvalidateAnswers); }
+            set { UpdateProperty(() => SelectedAnswer, ref _selectedAnswer, value, InvalidateAnswers); }
         }
 
         void InvalidateAnswers()
