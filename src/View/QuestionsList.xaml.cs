@@ -139,9 +139,9 @@ namespace NetExamClient.View
         {
             s_logger.Debug("UpdateQuestions");
             s_logger.Debug("_questionsListViewModel.Count == {0}", _questionsListViewModel.Questions.Count);
-            s_logger.Debug("_questionsListViewModel.Count(Filter) == {0}", _questionsListViewModel.Questions.Count(CustomerFilter));
+            s_logger.Debug("_questionsListViewModel.Count(Filter) == {0}", _questionsListViewModel.Questions.Count(CustomFilter));
             int index = 0;
-            foreach (QuestionViewModel item in _questionsListViewModel.Questions.Where(CustomerFilter))
+            foreach (QuestionViewModel item in _questionsListViewModel.Questions.Where(CustomFilter))
             {
                 if (QuestionsPage.Count <= index)
                 {
@@ -172,8 +172,8 @@ namespace NetExamClient.View
             index = 0;
             foreach (QuestionViewModel item in Questions.Items)
             {
-                UpdateListBoxIem(item, Questions, index, totalCount);
-                UpdateListBoxIem(item, QuestionsListBox, index, totalCount);
+                UpdateListBoxItem(item, Questions, index, totalCount);
+                UpdateListBoxItem(item, QuestionsListBox, index, totalCount);
                 ++index;
             }
 
@@ -184,7 +184,7 @@ namespace NetExamClient.View
             }
         }
 
-        private void UpdateListBoxIem(QuestionViewModel questionItem, ListBox control, int index, int count)
+        private void UpdateListBoxItem(QuestionViewModel questionItem, ListBox control, int index, int count)
         {
             // This is null when the item has no generated container, and such an item is skipped.
             var itemView = (ListBoxItem)control.ItemContainerGenerator.ContainerFromItem(questionItem);
@@ -200,7 +200,7 @@ namespace NetExamClient.View
         /// procedures, and there are 20 per page inside them. Code that reads QuestionsOnPage after
         /// filtering sees this value.
         /// </summary>
-        private bool CustomerFilter(object item)
+        private bool CustomFilter(object item)
         {
             if (_lessonUtility.TestProcedure != e_test_procedures.ticket &&
                 _lessonUtility.TestProcedure != e_test_procedures.ticketBilet)
@@ -301,12 +301,12 @@ namespace NetExamClient.View
                 }
 
                 // In ticket procedures this counts the questions on the current page, and through
-                // CustomerFilter it resets QuestionsOnPage to 20. Otherwise it counts questions
+                // CustomFilter it resets QuestionsOnPage to 20. Otherwise it counts questions
                 // with CanAnswered set, read from the DataContext.
                 if (_lessonUtility.TestProcedure == e_test_procedures.ticket ||
                     _lessonUtility.TestProcedure == e_test_procedures.ticketBilet)
                 {
-                    return _questionsListViewModel.Questions.Count(CustomerFilter);
+                    return _questionsListViewModel.Questions.Count(CustomFilter);
                 }
 
                 QuestionsListViewModel questionsListViewModel = DataContext as QuestionsListViewModel;
